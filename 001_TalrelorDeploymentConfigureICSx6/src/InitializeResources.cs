@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Threading;
+using Talrelor.Automation;
 
 namespace Talrelor.Deployment.ConfigureICSx64
 {

@@ -4,6 +4,7 @@ using System.Text;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using Talrelor.Automation;
 
 namespace Talrelor.Deployment.ConfigureICSx64
 {

@@ -198,7 +198,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     {
                         if ((nameValues[i]).Contains(@"OracleService"))
                         {
-                            nameValues[i].Replace("OracleService", "#").Remove(0, 1);
+                            lst.Add(nameValues[i].Replace("OracleService", "#").Remove(0, 1));
 
                             string imagePathValue = RegGetValue(rootReg + nameValues[i], "ImagePath");
                             imagePathValue.Remove(imagePathValue.ToUpper().IndexOf(@"BIN"));

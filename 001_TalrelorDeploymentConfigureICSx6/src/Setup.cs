@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Management;
+using Talrelor.Automation;
 
 
 namespace Talrelor.Deployment.ConfigureICSx64
@@ -80,7 +81,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
                 if (Utilities.ICSFound())
                 {
-                    icsPath = System.IO.Path.Combine(Utilities.ICSInstallDir, "Bin");
+                    icsPath = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Bin");
                     fileList = Utilities.GetICSList();
 
                     foreach (string file in fileList)
@@ -259,7 +260,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
                 if (Utilities.ICSFound())
                 {
-                    icsPath = System.IO.Path.Combine(Utilities.ICSInstallDir, "Bin");
+                    icsPath = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Bin");
                     fileList = Utilities.GetICSList();
 
                     foreach (string file in fileList)
@@ -419,7 +420,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
                 if (Utilities.ICSFound())
                 {
-                    icsPath = System.IO.Path.Combine(Utilities.ICSInstallDir, "Bin");
+                    icsPath = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Bin");
                     // Four files are expected under Bin and NetEvaluator under Utilities. A
                     // missing file is skipped and does not count as changed.
                     fileList.Add(System.IO.Path.Combine(icsPath, "ACQUITYServer.exe"));
@@ -427,7 +428,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     fileList.Add(System.IO.Path.Combine(icsPath, "AutoLoader.exe"));
                     fileList.Add(System.IO.Path.Combine(icsPath, "TalrelorFileService.exe"));
 
-                    string icsPath1 = System.IO.Path.Combine(Utilities.ICSInstallDir, "Utilities");
+                    string icsPath1 = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Utilities");
                     fileList.Add(System.IO.Path.Combine(icsPath1, "NetEvaluator.exe"));
 
                     // Check to see if there are any files that need to be changed

@@ -3,11 +3,12 @@ using System.Text;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.IO;
+using Talrelor.Deployment.ConfigureICSx64;
 
 
 namespace Talrelor.Automation
 {
-    class Utilities
+    partial class Utilities
     {
         [DllImport("kernel32.dll")]
         private static extern uint QueryDosDevice(string lpDeviceName, StringBuilder lpTargetPath, int ucchMax);
@@ -35,7 +36,7 @@ namespace Talrelor.Automation
         {
             bool ret = true;
             string installDir = String.Empty;
-            string subKey = Path.Combine(Constants.TALRELOR_REG_KEY, "Empower");
+            string subKey = Path.Combine(Constants.TalrelorRegKey, "Empower");
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
                 if (key == null)
@@ -75,7 +76,7 @@ namespace Talrelor.Automation
         {
             bool ret = false;
             // First check the BinDirectory key value
-            string subKey = Path.Combine(Constants.TALRELOR_REG_KEY, "Empower");
+            string subKey = Path.Combine(Constants.TalrelorRegKey, "Empower");
             string empowerInstallDir = String.Empty;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
@@ -124,7 +125,7 @@ namespace Talrelor.Automation
             bool ret = false;
 
 
-            string subKey = Path.Combine(Constants.TALRELOR_REG_KEY, "Empower");
+            string subKey = Path.Combine(Constants.TalrelorRegKey, "Empower");
             string empowerInstallType = String.Empty;
             string binDir = String.Empty;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
@@ -175,7 +176,7 @@ namespace Talrelor.Automation
             // Only the result matters here; the type is read again below.
             if (IsAnyEmpowerSoftware(ref unnecessaryStr))
             {
-                string subKey = Path.Combine(Constants.TALRELOR_REG_KEY, "Empower");
+                string subKey = Path.Combine(Constants.TalrelorRegKey, "Empower");
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
                 {
                     if (key != null)
@@ -266,7 +267,7 @@ namespace Talrelor.Automation
         {
             bool ret = false;
             string quickSetInstallDir = String.Empty;
-            string subKey = Path.Combine(Constants.TALRELOR_REG_KEY, "Millennium");
+            string subKey = Path.Combine(Constants.TalrelorRegKey, "Millennium");
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
                 if (key == null)
@@ -316,7 +317,7 @@ namespace Talrelor.Automation
         public static bool ICSFound()
         {
             bool ret = false;
-            string instrSetupRegPath = Path.Combine(Constants.TALRELOR_REG_KEY, @"Instruments\Setup\");
+            string instrSetupRegPath = Path.Combine(Constants.TalrelorRegKey, @"Instruments\Setup\");
             try
             {
                 string[] subKeys = RegistryUtilEx.RegGetSubKeyNames(instrSetupRegPath);
@@ -463,6 +464,18 @@ namespace Talrelor.Automation
             {
             }
             return timecompare;
+        }
+
+        /// <summary>
+        /// MD5 of the file's bytes as 32 lower-case hex digits, the form the *.cks manifests hold.
+        /// </summary>
+        public static string GetMD5Checksum(string fileName)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var stream = File.OpenRead(fileName))
+            {
+                return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            }
         }
 
     }
