@@ -118,7 +118,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     item.FileVersion,
                     item.Machine,
                     item.PEHeaderVer,
-                    item.Managed ? "X" : "",
+                    item.DebugHeaderCount,
                     "",
                     "",
                     "",
