@@ -10,6 +10,8 @@ using System.Windows.Interop;
 using Application = System.Windows.Application;
 using Microsoft.Win32;
 using Talrelor.Deployment.IQReport.Properties;
+using Talrelor.Automation;
+using Talrelor.Deployment.ConfigureICSx64;
 
 namespace Talrelor.Deployment.IQReport
 {
@@ -74,12 +76,12 @@ namespace Talrelor.Deployment.IQReport
 
             if (createReport)
             {
-                string driverFolder = Utilities.IcsInstalledDir;
+                string driverFolder = Utilities.ICSInstalledDir;
                 if (string.IsNullOrEmpty(driverFolder))
                 {
                     try
                     {
-                        string path = RegUtility.RegGetValue(@"SOFTWARE\Talrelor\DM", "CompanionPath");
+                        string path = RegistryUtilEx.RegGetValue(@"SOFTWARE\Talrelor\DM", "CompanionPath");
                         if (!string.IsNullOrEmpty(path))
                         {
                             // Three levels above the registry value: C:\A\B\C\D.exe gives
@@ -162,7 +164,7 @@ namespace Talrelor.Deployment.IQReport
                     }
                 }
 
-                Title = $"{Path.Combine(Utilities.IcsInstalledDir, @"Utilities\IQReport.html")} - {Properties.Resources.ReportViewer}";
+                Title = $"{Path.Combine(Utilities.ICSInstalledDir, @"Utilities\IQReport.html")} - {Properties.Resources.ReportViewer}";
             }
             dtStart = DateTime.Now;
             Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, dtStart.ToString(dateFormat)));
@@ -214,7 +216,7 @@ namespace Talrelor.Deployment.IQReport
                         Logger.WriteToAllLogs(ex.Message);
                     }
 
-                    string reportPath = Path.Combine(Utilities.IcsInstalledDir, @"Utilities\IQReport.html");
+                    string reportPath = Path.Combine(Utilities.ICSInstalledDir, @"Utilities\IQReport.html");
 
                     //Write the header info
                     try
@@ -314,8 +316,8 @@ namespace Talrelor.Deployment.IQReport
                         // cannot hold. hh is a 12-hour clock, and tt adds AM or PM to tell the
                         // halves apart.
                         var dateTimeCreated = $"_{date.ToString(sDateFormat)}_{date.ToString(sTimeFormat)}";
-                        var reportPath = Path.Combine(Utilities.IcsInstalledDir, @"Utilities\IQReport.html");
-                        var targetpath = Path.Combine(Utilities.IcsInstalledDir, $@"Utilities\IQReport{dateTimeCreated}.html");
+                        var reportPath = Path.Combine(Utilities.ICSInstalledDir, @"Utilities\IQReport.html");
+                        var targetpath = Path.Combine(Utilities.ICSInstalledDir, $@"Utilities\IQReport{dateTimeCreated}.html");
 
                         // Copy does not overwrite; a second run within the same second throws, the
                         // exception is logged and the viewer is not updated.
