@@ -186,7 +186,7 @@ namespace Talrelor.Tests
                     Logger.OpenLogFile();
                     Logger.WriteToLog("plain");
                     Logger.WriteToLog("heading", true, true);
-                    Logger.ValidationMode = true;
+                    new Setup().SetValidationMode(true);
                     Logger.WriteToAllLogsEx("everywhere");
                 }
                 finally
