@@ -126,7 +126,8 @@ namespace Talrelor.Deployment.IQReport
                     foreach (KeyValuePair<string, string> entry in ReadManifest(manifest))
                     {
                         string file = Path.Combine(Path.GetDirectoryName(manifest), entry.Key);
-                        string result = CheckEntry(file, entry.Value);
+                        string checksum = CurrentChecksum(file);
+                        string result = CheckEntry(checksum, entry.Value);
                         AppData.NumOfCheckedFiles++;
                         if (result != Resources.Verified)
                         {
@@ -135,11 +136,11 @@ namespace Talrelor.Deployment.IQReport
                             AppData.BufferError += WebUtility.HtmlEncode(string.Format("{0}: {1}", file, result)) + "<br/>";
                         }
 
-                        if (File.Exists(file))
+                        if (checksum != null)
                         {
                             FileInfo info = new FileInfo(file);
                             table.Append(Row("td", entry.Key, info.Length.ToString(), info.LastWriteTime.ToString(),
-                                FileVersionInfo.GetVersionInfo(file).FileVersion, Utilities.GetMD5Checksum(file), result));
+                                FileVersionInfo.GetVersionInfo(file).FileVersion, checksum, result));
                         }
                         else
                         {
@@ -168,7 +169,7 @@ namespace Talrelor.Deployment.IQReport
                     foreach (KeyValuePair<string, string> entry in ReadManifest(manifest))
                     {
                         string file = Path.Combine(Path.GetDirectoryName(manifest), entry.Key);
-                        string result = CheckEntry(file, entry.Value);
+                        string result = CheckEntry(CurrentChecksum(file), entry.Value);
                         if (result != Resources.Verified)
                         {
                             Logger.EventLogWriteEntry(string.Format("{0}: {1}", file, result), EventLogEntryType.Warning, 1);
@@ -208,15 +209,24 @@ namespace Talrelor.Deployment.IQReport
         }
 
         /// <summary>
-        /// Verified, Changed or FilesMissing for one file of a manifest.
+        /// The MD5 that a file has now, or null when it is missing.
         /// </summary>
-        private static string CheckEntry(string file, string md5)
+        private static string CurrentChecksum(string file)
         {
-            if (!File.Exists(file))
+            return File.Exists(file) ? Utilities.GetMD5Checksum(file) : null;
+        }
+
+        /// <summary>
+        /// Verified, Changed or FilesMissing for one entry of a manifest, from the file's current
+        /// MD5 (null when missing) and the one the manifest holds.
+        /// </summary>
+        private static string CheckEntry(string checksum, string md5)
+        {
+            if (checksum == null)
             {
                 return Resources.FilesMissing;
             }
-            return string.Equals(Utilities.GetMD5Checksum(file), md5, StringComparison.OrdinalIgnoreCase) ? Resources.Verified : Resources.Changed;
+            return string.Equals(checksum, md5, StringComparison.OrdinalIgnoreCase) ? Resources.Verified : Resources.Changed;
         }
 
         private static void FillPlaceholder(string reportPath, string placeholder, string html)
