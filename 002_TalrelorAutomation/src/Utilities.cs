@@ -139,7 +139,7 @@ namespace Talrelor.Automation
                     // If key is found, then could be a full install or a client install
                     empowerInstallType = (string)key.GetValue("InstallType");
                     binDir = (string)key.GetValue("BinDirectory");
-                    if (empowerInstallType == String.Empty)
+                    if (String.IsNullOrEmpty(empowerInstallType))
                     {
                         ret = false;
                     }
