@@ -95,7 +95,7 @@ namespace Talrelor.Deployment.IQReport
                     }
                 }
 
-                if (System.IO.File.Exists(Path.Combine(driverFolder, @"Utilities\IQReport.html")))
+                if (!string.IsNullOrEmpty(driverFolder) && System.IO.File.Exists(Path.Combine(driverFolder, @"Utilities\IQReport.html")))
                 {
                     Title = $"{Path.Combine(driverFolder, @"Utilities\IQReport.html")} - {Properties.Resources.ReportViewer}";
                     webBrowser.Source = new Uri(new FileInfo(Path.Combine(driverFolder, @"Utilities\IQReport.html")).FullName);
@@ -108,6 +108,8 @@ namespace Talrelor.Deployment.IQReport
                     {
                         System.Windows.MessageBox.Show(Properties.Resources.ReportMissing, Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                         Visibility = Visibility.Hidden;
+                        Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, DateTime.Now.ToString(dateFormat)));
+                        Logger.CloseLogFile();
                         Application.Current.Shutdown(-1);
                         return;
                     }
@@ -325,10 +327,6 @@ namespace Talrelor.Deployment.IQReport
 
                         if (!SilentMode)
                         {
-                            // forceClose is set before Close; closing ends the ShowDialog that
-                            // holds the constructor.
-                            Sw.forceClose = true;
-                            Sw.Close();
                             // The viewer shows the timestamped copy, so later runs rewriting
                             // IQReport.html leave it unchanged.
                             webBrowser.Source = new Uri(new FileInfo(targetpath).FullName);
@@ -337,6 +335,16 @@ namespace Talrelor.Deployment.IQReport
                     catch (Exception ex)
                     {
                         Logger.WriteToAllLogs(ex.Message);
+                    }
+                    finally
+                    {
+                        if (!SilentMode)
+                        {
+                            // forceClose is set before Close; closing ends the ShowDialog that
+                            // holds the constructor, also when the copy failed.
+                            Sw.forceClose = true;
+                            Sw.Close();
+                        }
                     }
 
                 };
