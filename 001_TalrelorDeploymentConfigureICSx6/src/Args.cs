@@ -43,6 +43,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 // Look for new parameters (-,/ or --) and a
                 // possible enclosed value (=)
                 string[] Parts = splitter.Split(Txt, 3);
+                // Text that does not start with "/", "-" or "--" is a value, even when it holds "=".
+                if (Parts.Length > 1 && Parts[0].Length > 0) Parts = new string[] { Txt };
 
                 // 1 part: plain value; 2 parts: switch alone; 3 parts: switch with "=value".
                 switch (Parts.Length)

@@ -89,7 +89,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                         {
                             _args["filter"] = param;
                         }
-                        else if (pathsep && !wildcard)
+                        else if (!wildcard)
                         {
                             _args["path"] = param;
                         }

@@ -148,7 +148,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                                 // get the value of the SetupVersion 
                                 // the string contains an appended version of language
 
-                                string setupVersion = (string)key.GetValue("SetupVersion");
+                                string setupVersion = (string)key.GetValue("SetupVersion", String.Empty);
                                 if (setupVersion.ToUpper().EndsWith("-J"))
                                 {
                                     ApplyLanguageCode("J");

@@ -130,10 +130,10 @@ namespace Talrelor.Deployment.ConfigureICSx64
             try
             {
                 if (HK == "HKCU")
-                    Registry.CurrentUser.OpenSubKey(subKey, true).DeleteValue(name);
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(subKey, true)) key.DeleteValue(name);
 
                 if (HK == "HKLM")
-                    Registry.LocalMachine.OpenSubKey(subKey, true).DeleteValue(name);
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, true)) key.DeleteValue(name);
             }
             catch (SystemException)
             {
@@ -153,7 +153,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(root);
                 if (null != key)
                 {
-                    retStr = key.GetValue(sub).ToString();
+                    retStr = Convert.ToString(key.GetValue(sub));
                     key.Close();
                 }
             }
@@ -170,8 +170,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
             {
                 // CreateSubKey opens the key if it exists and creates it otherwise. The value is
                 // always written as REG_SZ.
-                RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey);
-                key.SetValue(name, (object)value, RegistryValueKind.String);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey))
+                    key.SetValue(name, (object)value, RegistryValueKind.String);
             }
             catch (SystemException)
             {
@@ -190,7 +190,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
             {
                 // Throws if the Services key cannot be opened. The exception is printed to the
                 // console and an empty list is returned.
-                nameValues = Registry.LocalMachine.OpenSubKey(rootReg).GetSubKeyNames();
+                using (RegistryKey services = Registry.LocalMachine.OpenSubKey(rootReg))
+                    nameValues = services.GetSubKeyNames();
 
                 if (null != nameValues)
                 {
@@ -261,6 +262,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                         }
                     }
                 }
+                rk.Close();
             }
             catch (SystemException)
             {
@@ -300,6 +302,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 {
                     RegGetOracleHomes(String.Format(@"{0}\{1}", regKey, subKeys[i]));
                 }
+                rk.Close();
             }
             catch (SystemException)
             {

@@ -59,7 +59,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
             // Write the body of the report
             foreach (AssemblyMetaData item in data)
             {
-                WriteCsvItem(item);
+                WriteCsvItem(item, includePath);
             }
         }
 
@@ -90,12 +90,13 @@ namespace Talrelor.Deployment.ConfigureICSx64
         /// Write a row of a csv report - this contains all the data for one assembly
         /// </summary>
         /// <param name="item">Item to use in report</param>
-        private static void WriteCsvItem(AssemblyMetaData item)
+        private static void WriteCsvItem(AssemblyMetaData item, bool includePath)
         {
+            string path = includePath ? item.AssemblyPath : Path.GetFileName(item.AssemblyPath);
             if (item.Managed)
             {
                 Console.WriteLine("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12}",
-                                    item.AssemblyPath,
+                                    path,
                                     item.FileVersion,
                                     item.Machine,
                                     item.PEHeaderVer,
@@ -114,7 +115,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 // Unmanaged rows fill only the leading cells and leave the CLR columns empty, so
                 // every row has 13 fields.
                 Console.WriteLine("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12}",
-                    item.AssemblyPath,
+                    path,
                     item.FileVersion,
                     item.Machine,
                     item.PEHeaderVer,
@@ -139,7 +140,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
         {
             foreach (AssemblyMetaData item in data)
             {
-                WriteFullItem(item);
+                WriteFullItem(item, includePath);
             }
         }
 
@@ -147,9 +148,9 @@ namespace Talrelor.Deployment.ConfigureICSx64
         /// Enum.GetName returns null for a value with no matching member, which prints as an empty
         /// field. The CLR details are printed only for managed files.
         /// </summary>
-        private static void WriteFullItem(AssemblyMetaData item)
+        private static void WriteFullItem(AssemblyMetaData item, bool includePath)
         {
-            Console.WriteLine(item.AssemblyPath);
+            Console.WriteLine(includePath ? item.AssemblyPath : Path.GetFileName(item.AssemblyPath));
             Console.WriteLine("\tVersion={0}", item.FileVersion);
             Console.WriteLine("\tMachine={0}", Enum.GetName(typeof(AssemblyMetaData.MachineType), item.Machine));
             Console.WriteLine("\tPEHeaderVer={0}", Enum.GetName(typeof(AssemblyMetaData.PEHeaderVersion), item.PEHeaderVer));

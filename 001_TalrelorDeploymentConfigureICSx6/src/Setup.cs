@@ -66,9 +66,9 @@ namespace Talrelor.Deployment.ConfigureICSx64
                         break;
                 }
 
-                // "hh" is the 12-hour clock with no AM/PM marker, so 2:05:09 PM and 2:05:09 AM
-                // both show as "02:05:09".
-                string dateFormat = "MM-dd-yyyy hh:mm:ss";
+                // "hh" is the 12-hour clock, so "tt" adds the AM/PM marker that tells 2:05:09 PM
+                // from 2:05:09 AM.
+                string dateFormat = "MM-dd-yyyy hh:mm:ss tt";
                 // The resource text must use only the {0} placeholder. A higher index throws
                 // FormatException, and the outer catch ends the whole run.
                 executionCompletedMessage = string.Format(executionCompletedMessage, DateTime.Now.ToString(dateFormat));
@@ -142,13 +142,13 @@ namespace Talrelor.Deployment.ConfigureICSx64
                                 foreach (System.Diagnostics.Process proc in System.Diagnostics.Process.GetProcessesByName(processName))
                                 {
                                     proc.Kill();
-                                    // This waits until no process with the name remains, polling
+                                    // This waits until the killed process has exited, polling
                                     // every 2 seconds with no upper limit. The sleep comes after
                                     // the check, so there is always at least one 2-second wait.
                                     bool procexists = true;
                                     while (procexists)
                                     {
-                                        procexists = (System.Diagnostics.Process.GetProcessesByName(processName).Length > 0);
+                                        procexists = !proc.HasExited;
                                         System.Threading.Thread.Sleep(2000);
                                     }
                                 }
@@ -251,7 +251,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                         break;
                 }
 
-                string dateFormat = "MM-dd-yyyy hh:mm:ss";
+                string dateFormat = "MM-dd-yyyy hh:mm:ss tt";
                 executionCompletedMessage = string.Format(executionCompletedMessage, DateTime.Now.ToString(dateFormat));
 
                 bool hasChanged = false;
@@ -316,7 +316,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 							        bool procexists = true;
 							        while (procexists)
 							        {
-								        procexists = (Process.GetProcessesByName(processName).Length > 0);
+								        procexists = !proc.HasExited;
 								        Thread.Sleep(2000); 
 							        }
 						        }
@@ -365,14 +365,14 @@ namespace Talrelor.Deployment.ConfigureICSx64
             }
             catch (Exception ex)
             {
-                 // Both log entries depend on the resource lookup. If the lookup returns null, the
-                 // exception message is not logged either.
+                 // The general message depends on the resource lookup; the exception message is
+                 // logged either way.
                  object message = Utilities.GetResourceValue(Constants.StrIciErrorConvertX64Unknown);
                  if (message != null)
                  {
 					 Logger.WriteToAllLogs(Convert.ToString(message));
-					 Logger.WriteToErrorLog(ex.Message);
                  }
+				 Logger.WriteToErrorLog(ex.Message);
             }
         }
 

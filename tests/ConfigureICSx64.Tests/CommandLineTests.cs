@@ -25,12 +25,14 @@ namespace Talrelor.Tests
         [Fact]
         public void ArgsTakesEveryFormOfItsComment()
         {
-            var args = new Args(new[] { "-param1", "value1", "--param2", "/param3=\"Test-:-work\"", "/param4=happy", "-param5", "'nice'", "free", "/last" });
+            var args = new Args(new[] { "-param1", "value1", "--param2", "/param3=\"Test-:-work\"", "/param4=happy", "-param5", "'nice'", "-param6", "'--=nice=--'", "free", "/last" });
             Assert.Equal("value1", args["param1"]);
             Assert.Equal("true", args["param2"]);
             Assert.Equal("Test-:-work", args["PARAM3"]);
             Assert.Equal("happy", args["param4"]);
             Assert.Equal("nice", args["param5"]);
+            Assert.Equal("--=nice=--", args["param6"]);
+            Assert.Null(args["nice"]);
             Assert.Equal("free", args["PARAM[0]"]);
             Assert.Equal("true", args["last"]);
             Assert.Null(args["missing"]);
@@ -53,6 +55,7 @@ namespace Talrelor.Tests
             var path = new CommandLineOptions(new[] { "/filter=*.exe", "bin", "/format=long" });
             Assert.Equal("bin", path.ScanPath);
             Assert.Equal(ReportGen.OutputFormat.Full, path.Format);
+            Assert.Equal("bin", new CommandLineOptions(new[] { "bin" }).ScanPath);
 
             var defaults = new CommandLineOptions(new[] { "/?" });
             Assert.True(defaults.Help);

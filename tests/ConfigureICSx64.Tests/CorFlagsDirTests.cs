@@ -80,7 +80,7 @@ namespace Talrelor.Tests
         public void FullAndCsvReportsListTheClrHeader()
         {
             string full = Run(0, "/path=" + folder, "/format=full");
-            Assert.Contains(Path.Combine(folder, "x86.exe") + Environment.NewLine + "\tVersion=", full);
+            Assert.Contains("x86.exe" + Environment.NewLine + "\tVersion=", full);
             Assert.Contains("\tTargetPlatform=x86", full);
             Assert.Contains("\t  32bit Required", full);
             Assert.Contains("\tManaged=False", full);
@@ -88,10 +88,10 @@ namespace Talrelor.Tests
             string[] lines = Run(0, "/path=" + folder, "/format=csv").Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(4, lines.Length);
             Assert.All(lines, line => Assert.Equal(13, line.Split(',').Length));
-            string[] native = lines.Single(line => line.StartsWith(Path.Combine(folder, "native.exe"))).Split(',');
+            string[] native = lines.Single(line => line.StartsWith("native.exe,")).Split(',');
             Assert.Equal(AssemblyMetaData.ReadFile(Path.Combine(folder, "native.exe")).DebugHeaderCount.ToString(), native[4]);
             Assert.Equal("", native[5]);
-            string[] x86 = lines.Single(line => line.StartsWith(Path.Combine(folder, "x86.exe"))).Split(',');
+            string[] x86 = lines.Single(line => line.StartsWith("x86.exe,")).Split(',');
             Assert.Equal(new[] { "X", "x86", "X", "", "X" }, new[] { x86[5], x86[6], x86[9], x86[10], x86[11] });
         }
 

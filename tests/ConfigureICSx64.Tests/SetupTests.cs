@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Xml.Linq;
 using System.Linq;
 using Talrelor.Automation;
@@ -62,6 +65,34 @@ namespace Talrelor.Tests
                 {
                     Setup.SilentMode = false;
                     InitializeResources.SetCulture(SupportedLanguage.English);
+                }
+            }
+        }
+
+        [Fact]
+        public void ConversionEndsEveryRunningCopyOfAnExecutable()
+        {
+            using (var install = new TestInstall())
+            {
+                string exe = Path.Combine(install.IcsBin, "ACQUITYServer.exe");
+                string running = Path.Combine(install.Root, "ACQUITYServer");
+                File.Copy("/bin/sleep", running);
+                foreach (Action run in new Action[] { new Setup().RunTalrelorCorFlags, new Setup().RunTalrelorCorFlagsEx })
+                {
+                    TestInstall.Compile(exe);
+                    Process[] copies = { Process.Start(running, "60"), Process.Start(running, "60") };
+                    try
+                    {
+                        var thread = new Thread(() => run()) { IsBackground = true };
+                        thread.Start();
+                        Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+                        Assert.All(copies, copy => Assert.True(copy.HasExited));
+                        Assert.True(AssemblyMetaData.ReadFile(exe).X86Required);
+                    }
+                    finally
+                    {
+                        Array.ForEach(copies, copy => { if (!copy.HasExited) copy.Kill(); });
+                    }
                 }
             }
         }
