@@ -405,12 +405,12 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     // UnauthorizedAccessException and IOException share one access-denied message;
                     // every failure is swallowed here and the caller cannot tell it failed.
                     Logger.WriteToAllLogs(string.Format(Convert.ToString(Utilities.GetResourceValue(Constants.StrIciErrorConvertX64AccessDenied)), file));
-                    Logger.WriteToErrorLog((ex as UnauthorizedAccessException).Message);
+                    Logger.WriteToErrorLog(ex.Message);
                 }
                 else if (ex is IOException)
                 {
                     Logger.WriteToAllLogs(string.Format(Convert.ToString(Utilities.GetResourceValue(Constants.StrIciErrorConvertX64AccessDenied)), file));
-                    Logger.WriteToErrorLog((ex as IOException).Message);
+                    Logger.WriteToErrorLog(ex.Message);
                 }
                 else
                 {

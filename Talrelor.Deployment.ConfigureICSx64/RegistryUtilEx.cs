@@ -171,7 +171,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 // CreateSubKey opens the key if it exists and creates it otherwise. The value is
                 // always written as REG_SZ.
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(subKey))
-                    key.SetValue(name, (object)value, RegistryValueKind.String);
+                    key.SetValue(name, value, RegistryValueKind.String);
             }
             catch (SystemException)
             {
@@ -195,7 +195,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
                 if (null != nameValues)
                 {
-                    for (int i = 0; i < (int)nameValues.Length; i++)
+                    for (int i = 0; i < nameValues.Length; i++)
                     {
                         if ((nameValues[i]).Contains(@"OracleService"))
                         {

@@ -395,7 +395,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
 						{
 							// The resource text must contain {0}, which receives the full file
 							// path.
-							Logger.WriteToAllLogs(Convert.ToString(string.Format(Utilities.GetResourceValue(Constants.StrIciErrorNotx64Compatible).ToString(), file)));
+							Logger.WriteToAllLogs(string.Format(Utilities.GetResourceValue(Constants.StrIciErrorNotx64Compatible).ToString(), file));
 						}
                     }
                 }
