@@ -85,8 +85,6 @@ namespace Talrelor.Deployment.ConfigureICSx64
         }
         public static void SearchGACRecursively(string gacPath)
         {
-            string[] directories = Directory.GetDirectories(gacPath);
-
             // The token is the public key token in the GAC folder name, so files are collected
             // from every folder under a matching one.
             if (gacPath.Contains(TALRELOR_TOKEN))
@@ -110,7 +108,6 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
         public static void SearchGACRecursively(string gacPath, string searchingFile)
         {
-            string[] directories = Directory.GetDirectories(gacPath);
             System.Version checkingVersion = null;
 
             foreach (string file in Directory.GetFiles(gacPath))

@@ -235,14 +235,12 @@ namespace Talrelor.Deployment.ConfigureICSx64
 
             const string logName = "Application";
 
-            string message = msg;
-
             if(!EventLog.SourceExists(eventLogSource))
             {
                 EventLog.CreateEventSource(eventLogSource, logName);
             }
 
-            EventLog.WriteEntry(eventLogSource, message, level, eventID);
+            EventLog.WriteEntry(eventLogSource, msg, level, eventID);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]

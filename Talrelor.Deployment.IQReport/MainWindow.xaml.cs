@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using ThreadState = System.Threading.ThreadState;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
@@ -138,8 +137,7 @@ namespace Talrelor.Deployment.IQReport
                             MessageBoxButton.OK, MessageBoxImage.Warning);
                         Visibility = Visibility.Hidden;
                     }
-                    dtStart = DateTime.Now;
-                    Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, dtStart.ToString(dateFormat)));
+                    Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, DateTime.Now.ToString(dateFormat)));
                     Logger.CloseLogFile();
 
                     Application.Current.Shutdown(-1);
@@ -168,8 +166,7 @@ namespace Talrelor.Deployment.IQReport
 
                 Title = $"{Path.Combine(Utilities.ICSInstalledDir, @"Utilities\IQReport.html")} - {Properties.Resources.ReportViewer}";
             }
-            dtStart = DateTime.Now;
-            Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, dtStart.ToString(dateFormat)));
+            Logger.WriteToLog(string.Format(Properties.Resources.LoggingStopped, DateTime.Now.ToString(dateFormat)));
             Logger.CloseLogFile();
 
             if(SilentMode)
