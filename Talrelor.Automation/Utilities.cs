@@ -171,7 +171,7 @@ namespace Talrelor.Automation
         /// </summary>
         public static string GetEmpowerType()
         {
-            string embweType = String.Empty;
+            string empowerType = String.Empty;
             string unnecessaryStr = String.Empty;
             // Only the result matters here; the type is read again below.
             if (IsAnyEmpowerSoftware(ref unnecessaryStr))
@@ -181,12 +181,12 @@ namespace Talrelor.Automation
                 {
                     if (key != null)
                     {
-                        embweType = (string)key.GetValue("InstallType");
+                        empowerType = (string)key.GetValue("InstallType");
                         key.Close();
                     }                    
                 }
             }
-            return embweType;
+            return empowerType;
         }
         
         /// <summary>
@@ -352,12 +352,12 @@ namespace Talrelor.Automation
             string icsHlpDir = String.Empty;
             try
             {
-                string dummyPath = String.Empty;
-                if (Utilities.IsEmpower(ref dummyPath))
+                string empowerBinDir = String.Empty;
+                if (Utilities.IsEmpower(ref empowerBinDir))
                 {
                     // The bin directory's parent is the Empower root; Instruments sits beside the
                     // bin folder.
-                    icsHlpDir = Path.Combine(Directory.GetParent(dummyPath).FullName, "Instruments");
+                    icsHlpDir = Path.Combine(Directory.GetParent(empowerBinDir).FullName, "Instruments");
                 }
                 else
                 {
@@ -382,12 +382,12 @@ namespace Talrelor.Automation
             {
                 try
                 {
-                    string massLynxBinDir = string.Empty;
+                    string empowerBinDir = string.Empty;
                     // Same choice as GetICSInstallDir: with Empower, the Instruments folder beside
                     // the parent of its bin directory; otherwise Talrelor Instruments under
                     // Program Files. For a bin directory of C:\Empower\Bin this gives
                     // C:\Empower\Instruments.
-                    string localPath = IsEmpower(ref massLynxBinDir) ? Path.Combine(Directory.GetParent(massLynxBinDir).FullName, "Instruments") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Talrelor Instruments");
+                    string localPath = IsEmpower(ref empowerBinDir) ? Path.Combine(Directory.GetParent(empowerBinDir).FullName, "Instruments") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Talrelor Instruments");
                     // Throws inside the outer try if WinDir is not set, which quietly skips the
                     // whole sync.
                     string remotePath = Path.Combine(Environment.GetEnvironmentVariable("WinDir"), @"IcsAppStore\Misc");

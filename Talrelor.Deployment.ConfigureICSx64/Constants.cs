@@ -34,7 +34,7 @@ namespace Talrelor.Deployment.ConfigureICSx64
         internal static readonly string StrInstallerComments = "Comments";
 
         internal static readonly string StrTalrelor = "TALRELOR";
-        internal static readonly string StrThewaters = "THE TALRELOR";
+        internal static readonly string StrTheTalrelor = "THE TALRELOR";
 
         // File checksumShell.bat
         internal static readonly string FileChecksumshellbat = "ChecksumShell.bat";

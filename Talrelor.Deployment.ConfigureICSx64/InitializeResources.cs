@@ -140,8 +140,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     if (Utilities.IsEmpower(ref productInstalled))
                     {
                         // Get the language from registry
-                        string regValue = "SOFTWARE\\Talrelor\\Empower";
-                        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regValue, false))
+                        string subKey = "SOFTWARE\\Talrelor\\Empower";
+                        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKey, false))
                         {
                             if (key != null)
                             {

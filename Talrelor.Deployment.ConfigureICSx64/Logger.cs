@@ -35,12 +35,12 @@ namespace Talrelor.Deployment.ConfigureICSx64
         public static void OpenLogFile()
         {
             string icopPath = Environment.GetEnvironmentVariable("TEMP");
-            string icoPath1 = Environment.GetEnvironmentVariable("WinDir");
-            if (null != icopPath && null != icoPath1)
+            string winPath = Environment.GetEnvironmentVariable("WinDir");
+            if (null != icopPath && null != winPath)
             {
                 string strLogPath = Path.Combine(icopPath, Constants.FileIcopLog);
-                string strLogPath2 = Path.Combine(icoPath1, Constants.FileIcsLog);
-                string strErrlogPath = Path.Combine(icoPath1, Constants.FileIcsErrorLog);
+                string strLogPath2 = Path.Combine(winPath, Constants.FileIcsLog);
+                string strErrlogPath = Path.Combine(winPath, Constants.FileIcsErrorLog);
 
                 // A failure here leaves the streams opened before it usable and those after it
                 // null. Writes to a null writer throw inside their own try and are dropped.
@@ -157,16 +157,16 @@ namespace Talrelor.Deployment.ConfigureICSx64
         /// </summary>
         public static string FormatMessage(string message)
         {
-            String ps = "hh:mm:ss:fff tt";
+            String timeFormat = "hh:mm:ss:fff tt";
             String res;
             DateTime currentDateTime = System.DateTime.Now;
             if (ValidationMode)
             {
-                res = String.Format("CFL-V [{0}]: {1}", currentDateTime.ToString(ps), message);
+                res = String.Format("CFL-V [{0}]: {1}", currentDateTime.ToString(timeFormat), message);
             }
             else
             {
-                res = String.Format("CFL-R [{0}]: {1}", currentDateTime.ToString(ps), message);
+                res = String.Format("CFL-R [{0}]: {1}", currentDateTime.ToString(timeFormat), message);
             }
 
 

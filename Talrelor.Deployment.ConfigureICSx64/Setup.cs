@@ -428,8 +428,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
                     fileList.Add(System.IO.Path.Combine(icsPath, "AutoLoader.exe"));
                     fileList.Add(System.IO.Path.Combine(icsPath, "TalrelorFileService.exe"));
 
-                    string icsPath1 = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Utilities");
-                    fileList.Add(System.IO.Path.Combine(icsPath1, "NetEvaluator.exe"));
+                    string utilitiesPath = System.IO.Path.Combine(Utilities.GetICSInstallDir(), "Utilities");
+                    fileList.Add(System.IO.Path.Combine(utilitiesPath, "NetEvaluator.exe"));
 
                     // Check to see if there are any files that need to be changed
                     foreach (string file in fileList)

@@ -383,12 +383,12 @@ namespace Talrelor.Deployment.IQReport
                     // LocalPath needs Source to be a file URI; with no report loaded Source is
                     // null and the exception is logged.
                     string strPageHtmlPath = webBrowser.Source.LocalPath;
-                    string rundll32Path = Environment.GetFolderPath(Environment.SpecialFolder.System);
+                    string systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
 
-                    p.StartInfo.FileName = rundll32Path + @"\rundll32.exe";
+                    p.StartInfo.FileName = systemFolder + @"\rundll32.exe";
                     // The path is quoted so folders with spaces reach PrintHTML as one argument.
                     // Disposing the Process object does not stop the started rundll32.
-                    p.StartInfo.Arguments = string.Format(@"{0}\mshtml.dll,PrintHTML ""{1}""", rundll32Path, strPageHtmlPath);
+                    p.StartInfo.Arguments = string.Format(@"{0}\mshtml.dll,PrintHTML ""{1}""", systemFolder, strPageHtmlPath);
                     p.Start();
                 }
             }
