@@ -197,7 +197,7 @@ namespace Talrelor.Automation
         {
             bool ret = false;
             string installDir = String.Empty;
-            string subKey = "SOFTWARE\\Velrevel";
+            string subKey = Constants.MassLynxRegKey;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
                 if (key != null)
@@ -230,7 +230,7 @@ namespace Talrelor.Automation
         {
             bool ret = false;
             string installDir = String.Empty;
-            string subKey = "SOFTWARE\\Velrevel";
+            string subKey = Constants.MassLynxRegKey;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey, false))
             {
                 if (key != null)
