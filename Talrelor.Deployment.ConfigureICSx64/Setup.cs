@@ -37,8 +37,8 @@ namespace Talrelor.Deployment.ConfigureICSx64
             try
             {
                 string cultureName = InitializeResources.NeutralCulture;
-                string systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDate;
-                string executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.Executed;
+                string systemIsuptoDateString = Properties.Resources.SystemIsUptoDate;
+                string executionCompletedMessage = Properties.Resources.Executed;
 
                 // The match ignores case, so "zh-CHS" selects the Chinese strings. Any other
                 // culture falls through to the default strings. A null culture throws, and the
@@ -46,23 +46,23 @@ namespace Talrelor.Deployment.ConfigureICSx64
                 switch (cultureName.ToUpper())
                 {
                     case "JA":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedJA;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateJA;
+                        executionCompletedMessage = Properties.Resources.ExecutedJA;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateJA;
                         break;
 
                     case "KO":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedKO;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateKO;
+                        executionCompletedMessage = Properties.Resources.ExecutedKO;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateKO;
                         break;
 
                     case "ZH-CHS":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedZH;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateZH;
+                        executionCompletedMessage = Properties.Resources.ExecutedZH;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateZH;
                         break;
 
                     default:
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDate;
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.Executed;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDate;
+                        executionCompletedMessage = Properties.Resources.Executed;
                         break;
                 }
 
@@ -225,29 +225,29 @@ namespace Talrelor.Deployment.ConfigureICSx64
             try
             {
                 string cultureName = InitializeResources.NeutralCulture;
-                string systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDate;
-                string executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.Executed;
+                string systemIsuptoDateString = Properties.Resources.SystemIsUptoDate;
+                string executionCompletedMessage = Properties.Resources.Executed;
 
                 switch (cultureName.ToUpper())
                 {
                     case "JA":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedJA;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateJA;
+                        executionCompletedMessage = Properties.Resources.ExecutedJA;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateJA;
                         break;
 
                     case "KO":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedKO;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateKO;
+                        executionCompletedMessage = Properties.Resources.ExecutedKO;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateKO;
                         break;
 
                     case "ZH-CHS":
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.ExecutedZH;
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDateZH;
+                        executionCompletedMessage = Properties.Resources.ExecutedZH;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDateZH;
                         break;
 
                     default:
-                        systemIsuptoDateString = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.SystemIsUptoDate;
-                        executionCompletedMessage = Talrelor.Deployment.ConfigureICSx64.Properties.Resources.Executed;
+                        systemIsuptoDateString = Properties.Resources.SystemIsUptoDate;
+                        executionCompletedMessage = Properties.Resources.Executed;
                         break;
                 }
 
